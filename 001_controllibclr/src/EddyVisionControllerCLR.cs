@@ -13,6 +13,18 @@ namespace controllib_clr
 	event EvcRecvHandler OnRecv;
 	event EvcSendHandler OnSend;
 	event EvcNotifyHandler OnNotify;
+	// The native side holds these callbacks, so they are kept here to outlive it.
+	private EvcPacketCallback recv_callback;
+	private EvcPacketCallback send_callback;
+	private EvcPacketCallback notify_callback;
+
+	public unsafe EddyVisionControllerCLR()
+	{
+	    recv_callback = pack => callRecv(new ControlPacketCLR(pack));
+	    send_callback = pack => callSend(new ControlPacketCLR(pack));
+	    notify_callback = pack => callNotify(new ControlPacketCLR(pack));
+	    evc = NativeMethods.evc_cookie_new(recv_callback, send_callback, notify_callback);
+	}
 
 	/// <summary>
 	/// The native object is freed only when a pointer is held.
@@ -72,6 +84,13 @@ namespace controllib_clr
 	/// U1 marshals the result as a single byte, matching a one-byte native bool.
 	/// </summary>
 	[return: MarshalAsAttribute(UnmanagedType.U1)]
+	public unsafe bool connectToEddyVision()
+	{
+	    bool ret = NativeMethods.evc_connect((EddyVisionController*)evc);
+	    return (ret);
+	}
+
+	[return: MarshalAsAttribute(UnmanagedType.U1)]
 	public unsafe bool disconnectFromEddyVision()
 	{
 	    // The stored proxy pointer is cast to the controller type for every native call.
@@ -91,6 +110,21 @@ namespace controllib_clr
 	{
 	    bool ret = NativeMethods.evc_send_packet((EddyVisionController*)evc, pack);
 	    return (ret);
+	}
+
+	public unsafe void sendSite(string code, string comp)
+	{
+	    NativeMethods.evc_send_site((EddyVisionController*)evc, code, comp);
+	}
+
+	public unsafe void sendTubeInfo(int row, int col, int sec, int pn, float length, string comment)
+	{
+	    NativeMethods.evc_send_tube_info((EddyVisionController*)evc, row, col, sec, pn, length, comment);
+	}
+
+	public unsafe void sendTesterConfig(int tester, string config)
+	{
+	    NativeMethods.evc_send_tester_config((EddyVisionController*)evc, tester, config);
 	}
 
 	public unsafe void sendInquireAll()

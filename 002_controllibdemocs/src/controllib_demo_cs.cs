@@ -26,17 +26,17 @@ namespace controllib_demo_cs
 
             switch (pack.type)
             {
-                case ControlPacketType.TUBE_PACKET:
+                case ControlPacketType.CP_TUBE_INFO:
                     Console.Write( "row = {0} col = {1} sec = {2} length = {3} comment = '{4}'\n",
                                     pack.tube.row, pack.tube.col, pack.tube.sec, pack.tube.length,
                                     pack.tube.comment );
                     break;
-                case ControlPacketType.EDDY_CURRENT_REPEAT:
+                case ControlPacketType.CP_REPORT_ENTRY:
                     Console.Write( "cal = {0} row = {1} col = {2} sec = {3} code = '{4}' path = '{5}'\n",
                                    pack.rept.cal, pack.rept.row, pack.rept.col, pack.rept.sec, pack.rept.code,
                                    pack.rept.path );
                     break;
-                case ControlPacketType.PATHS_PACKET:
+                case ControlPacketType.CP_ACQ_COMPLETE:
                     Console.Write( "path = '{0}'\n", pack.path );
                     break;
                 default:

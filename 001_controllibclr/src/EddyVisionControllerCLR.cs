@@ -80,9 +80,6 @@ namespace controllib_clr
 		handler(pack);
 	}
 
-	/// <summary>
-	/// U1 marshals the result as a single byte, matching a one-byte native bool.
-	/// </summary>
 	[return: MarshalAsAttribute(UnmanagedType.U1)]
 	public unsafe bool connectToEddyVision()
 	{
@@ -90,6 +87,9 @@ namespace controllib_clr
 	    return (ret);
 	}
 
+	/// <summary>
+	/// U1 marshals the result as a single byte, matching a one-byte native bool.
+	/// </summary>
 	[return: MarshalAsAttribute(UnmanagedType.U1)]
 	public unsafe bool disconnectFromEddyVision()
 	{

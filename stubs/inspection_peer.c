@@ -9,7 +9,6 @@
 #include <stdio.h>
 #include <string.h>
 #include <sys/socket.h>
-#include <time.h>
 #include <unistd.h>
 
 static char **arg;
@@ -20,13 +19,9 @@ static ControlPacket kept[NUM_CP_TYPE];	/* the last packet of each type that is 
 
 static void answer(ControlPacket *pack, int type, int flags)
 {
-	pack->magic = CP_MAGIC;
-	pack->size = sizeof(*pack);
-	pack->seq = ++seq;
-	pack->version = CP_VERSION;
+	cp_stamp(pack, ++seq);
 	pack->type = type;
 	pack->flags = flags;
-	pack->time = (uint32_t)time(NULL);
 	send(sock, pack, sizeof(*pack), MSG_NOSIGNAL);
 }
 
@@ -133,8 +128,6 @@ int main(int argc, char **argv)
 	struct sockaddr_in addr = { .sin_family = AF_INET, .sin_port = htons(EVC_PORT) };
 	int listener = socket(AF_INET, SOCK_STREAM, 0), on = 1;
 	ControlPacket pack;
-	size_t got;
-	ssize_t n;
 
 	if (argc != 5) {
 		fprintf(stderr, "usage: %s OUTAGE_NAME OUTAGE_DATE PROBE_SN OPERATOR_ID\n", argv[0]);
@@ -151,13 +144,8 @@ int main(int argc, char **argv)
 	fflush(stdout);
 	while ((sock = accept(listener, NULL, NULL)) >= 0) {
 		answer_new(CP_ACCEPT, 0, "");
-		got = 0;
-		while ((n = recv(sock, (char *)&pack + got, sizeof(pack) - got, 0)) > 0)
-			if ((got += n) == sizeof(pack)) {
-				got = 0;
-				if (!serve(&pack))
-					break;
-			}
+		while (cp_recv(sock, &pack) && serve(&pack))
+			;
 		close(sock);
 	}
 	return (0);

@@ -42,21 +42,33 @@ static void evc_notice(EddyVisionController *evc, int flags, const char *format,
 	PROXY(evc)->notify(&pack);
 }
 
+void cp_stamp(ControlPacket *pack, uint32_t seq)
+{
+	pack->magic = CP_MAGIC;
+	pack->size = sizeof(*pack);
+	pack->seq = seq;
+	pack->version = CP_VERSION;
+	pack->time = (uint32_t)time(NULL);
+}
+
+bool cp_recv(int sock, ControlPacket *pack)
+{
+	size_t got = 0;
+	ssize_t n;
+
+	while (got < sizeof(*pack) && (n = recv(sock, (char *)pack + got, sizeof(*pack) - got, 0)) > 0)
+		got += n;
+	return (got == sizeof(*pack));
+}
+
 /* Reads whole packets until the connection ends; a peer's close is noticed, our own is not. */
 static void *evc_reader(void *arg)
 {
 	EddyVisionController *evc = arg;
 	ControlPacket pack;
-	size_t got = 0;
-	ssize_t n;
 
-	while ((n = recv(evc->sock, (char *)&pack + got, sizeof(pack) - got, 0)) > 0) {
-		got += n;
-		if (got == sizeof(pack)) {
-			PROXY(evc)->recv(&pack);
-			got = 0;
-		}
-	}
+	while (cp_recv(evc->sock, &pack))
+		PROXY(evc)->recv(&pack);
 	if (atomic_exchange(&evc->connected, false))
 		evc_notice(evc, 0, "Connection closed by the peer");
 	return (NULL);
@@ -133,11 +145,7 @@ bool evc_send_packet(EddyVisionController *evc, ControlPacket *pack)
 {
 	bool ret;
 
-	pack->magic = CP_MAGIC;
-	pack->size = sizeof(*pack);
-	pack->seq = ++evc->seq;
-	pack->version = CP_VERSION;
-	pack->time = (uint32_t)time(NULL);
+	cp_stamp(pack, ++evc->seq);
 	ret = atomic_load(&evc->connected)
 		&& send(evc->sock, pack, sizeof(*pack), MSG_NOSIGNAL) == sizeof(*pack);
 	if (!ret)

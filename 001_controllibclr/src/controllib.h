@@ -93,6 +93,10 @@ void evc_send_start_acq_data(EddyVisionController *evc, bool is_std_run);
 void evc_send_stop_acq_data(EddyVisionController *evc);
 void evc_send_start_auto_acq(EddyVisionController *evc, bool is_std_run);
 void evc_send_abort_auto_acq(EddyVisionController *evc);
+/* Fills the header fields that the sender owns: magic, size, seq, version and time. */
+void cp_stamp(ControlPacket *pack, uint32_t seq);
+/* Reads one whole packet; false when the connection ends first. */
+bool cp_recv(int sock, ControlPacket *pack);
 const char *cp_type_name(const ControlPacket *pack);
 const char *cp_type_string(const ControlPacket *pack);
 bool packet_is_err(const ControlPacket *pack);

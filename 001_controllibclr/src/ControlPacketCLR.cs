@@ -69,7 +69,7 @@ namespace controllib_clr
 		case ControlPacketType.CP_TESTER_ONOFF: onoff = *(int*)((byte*)pack + 28); break;
 		// Both tester on/off packets land in the same onoff field.
 		case ControlPacketType.CP_TESTERS_ONOFF: onoff = *(int*)((byte*)pack + 28); break;
-		case ControlPacketType.CP_ACQ_DIR: break;
+		case ControlPacketType.CP_ACQ_DIR: acq_dir = *(int*)((byte*)pack + 28); break;
 		case ControlPacketType.CP_ACQ_SPEED: break;
 		case ControlPacketType.CP_START_ACQ_DATA: is_std_run = *(int*)((byte*)pack + 28); break;
 		case ControlPacketType.CP_STOP_ACQ_DATA: break;

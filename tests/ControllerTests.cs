@@ -172,6 +172,8 @@ namespace controllib_tests
 	    peer.Kill();
 	    Assert.Equal("Connection closed by the peer", wait_for(notes, ControlPacketType.CP_MESSAGE, 3).message);
 	    Assert.False(evc.isConnected());
+	    // Disposed here and again by the class: the second Dispose() frees nothing.
+	    evc.Dispose();
 	}
 
 	[Fact]

@@ -33,6 +33,7 @@ namespace controllib_clr
 	{
 	    if (evc != null) {
 		controllib_clr.NativeMethods.evc_cookie_free(evc);
+		evc = null;
 	    }
 	}
 

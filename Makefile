@@ -1,11 +1,11 @@
 # make: the native library and the stand-ins with gcc, then the C# projects.
 # make run: the demo against the stand-in peer. make test: the tests.
 CFLAGS = -O2 -Wall -fPIC
-LIB = 001_controllibclr/src/controllib
-DEMO = 002_controllibdemocs/bin/Debug/net10.0/controllib_demo_cs
+LIB = controllib_clr/src/controllib
+DEMO = controllib_demo_cs/bin/Debug/net10.0/controllib_demo_cs
 
 all: build/libcontrollib.so build/inspection_peer build/jevex.dll
-	dotnet build 002_controllibdemocs
+	dotnet build controllib_demo_cs
 	dotnet build tests
 
 build/libcontrollib.so: $(LIB).c $(LIB).h
@@ -13,7 +13,7 @@ build/libcontrollib.so: $(LIB).c $(LIB).h
 	gcc $(CFLAGS) -shared -o $@ $(LIB).c -lpthread
 
 build/inspection_peer: stubs/inspection_peer.c $(LIB).c $(LIB).h
-	gcc $(CFLAGS) -I001_controllibclr/src -o $@ stubs/inspection_peer.c $(LIB).c -lpthread
+	gcc $(CFLAGS) -Icontrollib_clr/src -o $@ stubs/inspection_peer.c $(LIB).c -lpthread
 
 build/jevex.dll: stubs/jevex.c
 	gcc $(CFLAGS) -shared -o $@ stubs/jevex.c

@@ -199,7 +199,7 @@ namespace controllib_tests
 	public void demo_program()
 	{
 	    start_peer();
-	    var info = new ProcessStartInfo(root + "002_controllibdemocs/bin/Debug/net10.0/controllib_demo_cs") {
+	    var info = new ProcessStartInfo(root + "controllib_demo_cs/bin/Debug/net10.0/controllib_demo_cs") {
 		RedirectStandardInput = true, RedirectStandardOutput = true };
 	    Process demo = Process.Start(info);
 	    var output = new System.Text.StringBuilder();

@@ -51,7 +51,7 @@ namespace controllib_clr
 	    tester_config = "";
 
 	    // Types not listed here, such as accept, close, success and ping, keep every default.
-	    switch ((ControlPacketType)(*(short*)((byte*)pack + 14))) {
+	    switch (type) {
 		case ControlPacketType.CP_REPORT_ENTRY: rept = new ReportEntry(pack); break;
 		case ControlPacketType.CP_SITE: site = new Site(pack); break;
 		// Every single-int payload sits at byte 28, the first payload byte.

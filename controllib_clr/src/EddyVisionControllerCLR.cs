@@ -32,7 +32,7 @@ namespace controllib_clr
 	private unsafe void free_memory()
 	{
 	    if (evc != null) {
-		controllib_clr.NativeMethods.evc_cookie_free(evc);
+		NativeMethods.evc_cookie_free(evc);
 		evc = null;
 	    }
 	}
@@ -191,7 +191,7 @@ namespace controllib_clr
 	/// </summary>
 	protected virtual void Dispose([MarshalAsAttribute(UnmanagedType.U1)] bool disposing)
 	{
-	    if (disposing == true) {
+	    if (disposing) {
 		free_memory();
 	    }
 	}

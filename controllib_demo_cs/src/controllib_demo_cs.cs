@@ -11,8 +11,8 @@ namespace controllib_demo_cs
         }
 
         /// <summary>
-        /// Runs for each packet received from the inspection software; only tube, repeat and paths
-        /// packets print their fields, every other type prints its message text.
+        /// Runs for each packet received from the inspection software; only tube, report entry and
+        /// acquisition complete packets print their fields, every other type prints its message text.
         /// </summary>
         public void recvHandler( ControlPacketCLR pack )
         {
@@ -83,9 +83,9 @@ namespace controllib_demo_cs
             int tube_row = 0;
             int tube_col = 20;
             int tube_sec = 9765432;
-            int tube_length = 0;
-            float tube_weight = 117.37f;
-            controller.sendTubeInfo( tube_row, tube_col, tube_sec, tube_length, tube_weight, "Hello" );
+            int pn = 0;
+            float tube_length = 117.37f;
+            controller.sendTubeInfo( tube_row, tube_col, tube_sec, pn, tube_length, "Hello" );
 
             controller.sendInquireAll();
 
